@@ -232,7 +232,7 @@ namespace WelneRex
             {
                 // Path.Combine keeps an absolute config path as given; a relative one is taken
                 // from the game root.
-                string full = Path.GetFullPath(Path.Combine(GameRoot, target));
+                string full = Path.GetFullPath(Path.Combine(GameRoot, target.Replace('\\', Path.DirectorySeparatorChar)));
                 if (!File.Exists(full))
                 {
                     Log.Warn("chained Doorstop target is missing: " + target);
