@@ -140,11 +140,11 @@ public static class ModLoader
 
 public static class ModHasher
 {
-    // FNV-1a over the manifest and every script, in the manifest's order.
+    // FNV-1a over every script, in the manifest's order.
     public static long Compute(ModMetaData meta)
     {
         ulong hash = 14695981039346656037;
-        foreach (string file in new[] { meta.MetaPath }.Concat((meta.Scripts ?? new string[0]).Select(s => Path.Combine(meta.MetaLocation, s))))
+        foreach (string file in (meta.Scripts ?? new string[0]).Select(s => Path.Combine(meta.MetaLocation, s)))
         {
             byte[] data = File.Exists(file) ? File.ReadAllBytes(file) : Encoding.UTF8.GetBytes("missing " + file);
             foreach (byte b in data)
@@ -277,7 +277,7 @@ public static class TrustCache
     internal static bool VerifyOrigin(bool throwIfForeign)
     {
         MethodBase caller = new StackTrace().GetFrames().Select(f => f.GetMethod())
-            .FirstOrDefault(m => m != null && m.DeclaringType != typeof(TrustCache));
+            .FirstOrDefault(m => m?.DeclaringType != null && m.DeclaringType != typeof(TrustCache));
         bool ours = caller?.DeclaringType?.Assembly == typeof(TrustCache).Assembly;
         if (!ours && throwIfForeign)
             throw new InvalidOperationException("Trust can't be changed from " + caller?.DeclaringType?.Assembly.GetName().Name);

@@ -1,0 +1,73 @@
+// Stand-in for the game's player, People Playground.exe, started in the game folder. It does
+// Unity Doorstop's part (doorstop_config.ini: when enabled, load target_assembly and call its
+// Doorstop.Entrypoint.Start) and Unity's part (load the game assembly from Managed/ unless it is
+// loaded already, run the loader's Awake, Start and loading coroutine, open a catalog, spawn its
+// items, quit), and no more.
+using System;
+using System.Collections;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+internal static class Player
+{
+    private static readonly string Managed = Path.Combine(Directory.GetCurrentDirectory(), "People Playground_Data", "Managed");
+
+    private static void Main()
+    {
+        AppDomain.CurrentDomain.AssemblyResolve += FromManaged;
+        Doorstop();
+        Unity();
+    }
+
+    private static Assembly FromManaged(object sender, ResolveEventArgs args)
+    {
+        string path = Path.Combine(Managed, new AssemblyName(args.Name).Name + ".dll");
+        return File.Exists(path) ? Assembly.LoadFrom(path) : null;
+    }
+
+    private static void Doorstop()
+    {
+        if (!File.Exists("doorstop_config.ini"))
+            return;
+        var ini = File.ReadAllLines("doorstop_config.ini").Select(l => l.Trim())
+            .Where(l => !l.StartsWith("#") && !l.StartsWith(";") && l.IndexOf('=') > 0)
+            .Select(l => l.Split(new[] { '=' }, 2))
+            .GroupBy(p => p[0].Trim().ToLowerInvariant())
+            .ToDictionary(g => g.Key, g => g.First()[1].Trim().Trim('"'));
+        if (!ini.TryGetValue("enabled", out string enabled) || !enabled.Equals("true", StringComparison.OrdinalIgnoreCase))
+            return;
+        string target = Path.GetFullPath(ini["target_assembly"].Replace('\\', Path.DirectorySeparatorChar));
+        Environment.SetEnvironmentVariable("DOORSTOP_INVOKE_DLL_PATH", target);
+        Assembly.LoadFrom(target).GetType("Doorstop.Entrypoint", true)
+            .GetMethod("Start", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+    }
+
+    // Kept out of Main so that UnityEngine resolves only once the handler above is in place.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static void Unity()
+    {
+        Assembly game = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == "Assembly-CSharp")
+            ?? Assembly.LoadFrom(Path.Combine(Managed, "Assembly-CSharp.dll"));
+        new GameObject("Notifications").AddComponent(game.GetType("NotificationControllerBehaviour"));
+        Component loader = new GameObject("Background item loader").AddComponent(game.GetType("BackgroundItemLoader"));
+        Call(loader, "Start");
+
+        Component catalog = new GameObject("Catalog").AddComponent(game.GetType("CatalogBehaviour"));
+        var items = ((IEnumerable)catalog.GetType().GetField("spawnableSet").GetValue(catalog)).Cast<UnityEngine.Object>().ToList();
+        Console.WriteLine("catalog: " + string.Join(", ", items.Select(i => i.name)));
+        foreach (UnityEngine.Object item in items)
+        {
+            Call(catalog, "Spawn", item, false);
+            Console.WriteLine("spawned " + item.name);
+        }
+        Application.Quit();
+    }
+
+    private static void Call(Component target, string method, params object[] arguments)
+    {
+        target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Invoke(target, arguments);
+    }
+}
