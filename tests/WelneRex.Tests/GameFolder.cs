@@ -11,9 +11,10 @@ namespace WelneRex.Tests
         internal static readonly string Top = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", ".."));
         internal readonly string Root = Path.Combine(Path.GetTempPath(), "welnerex-game-" + Guid.NewGuid().ToString("N"));
 
-        internal GameFolder()
+        // install: --runtime (Doorstop starts the runtime) or --bepinex (Doorstop starts BepInEx).
+        internal GameFolder(string install = "--runtime")
         {
-            Run("bash", "\"" + Path.Combine(Top, "stubs", "make-game-folder.sh") + "\" \"" + Root + "\" --runtime", Top);
+            Run("bash", "\"" + Path.Combine(Top, "stubs", "make-game-folder.sh") + "\" \"" + Root + "\" " + install, Top);
         }
 
         public void Dispose() => Directory.Delete(Root, true);

@@ -54,6 +54,26 @@ public static class NAME
         }
 
         [Fact]
+        public void BepInExStartsTheRuntimeThroughThePreloaderWithoutACopyOrAChain()
+        {
+            using (var game = new GameFolder("--bepinex"))
+            {
+                game.Mod("Alpha", ModNamed("Alpha"));
+                game.Write("WelneRex/install.ini", "chain=Other\\Other.dll\r\n");
+
+                string output = game.Play();
+
+                Assert.Contains("(started by BepInEx)", game.Log);
+                Assert.Contains("BepInEx chainloader: not loaded", game.Log);
+                Assert.Contains("legacy C# modding restored", game.Log);
+                Assert.DoesNotContain("chained Doorstop target", game.Log);
+                Assert.False(Directory.Exists(game.PathOf("WelneRex/game")));
+                Assert.Contains("Alpha: OnLoad", output);
+                Assert.Contains("Alpha: AfterSpawn Alpha brick", output);
+            }
+        }
+
+        [Fact]
         public void ApplyHooksEveryTargetAndTheStrictCheckStopsOnAnUnknownBuild()
         {
             using (var game = new GameFolder())
