@@ -151,15 +151,15 @@ namespace WelneRex.Patcher
             // separately.
             s.DoorstopIsOurs = s.DoorstopTarget != null &&
                                NormalizeRel(s.DoorstopTarget) == NormalizeRel(RuntimeTarget);
-            s.FilesPresent = File.Exists(Path.Combine(root, RuntimeTarget));
+            s.FilesPresent = File.Exists(At(root, RuntimeTarget));
             s.Config = InstallConfig.Read(Path.Combine(root, "WelneRex", "install.ini"));
             s.PpgUnlockPresent = File.Exists(Path.Combine(root, "PPGUnlock", "PPGUnlock.dll"));
-            s.BepInExPresent = File.Exists(Path.Combine(root, BepInExPreloader));
+            s.BepInExPresent = File.Exists(At(root, BepInExPreloader));
             // BepInEx counts as running only when Doorstop is enabled and targets its preloader.
             s.BepInExRuns = s.BepInExPresent && s.DoorstopEnabled && s.DoorstopTarget != null &&
                             NormalizeRel(s.DoorstopTarget) == NormalizeRel(BepInExPreloader);
-            s.PreloaderEntryPresent = File.Exists(Path.Combine(root, PreloaderEntry));
-            s.RePpgPresent = File.Exists(Path.Combine(root, RePpgLoader));
+            s.PreloaderEntryPresent = File.Exists(At(root, PreloaderEntry));
+            s.RePpgPresent = File.Exists(At(root, RePpgLoader));
             // Either launcher path counts as installed; in BepInEx mode the runtime files must
             // also exist.
             s.Installed = s.DoorstopIsOurs || (s.FilesPresent && s.BepInExRuns && s.PreloaderEntryPresent);
@@ -323,7 +323,7 @@ namespace WelneRex.Patcher
             log($"Installed {finalFolder}");
 
             // --- BepInEx patcher (next to BepInEx.Preloader.dll) ---
-            var preloaderEntry = Path.Combine(root, PreloaderEntry);
+            var preloaderEntry = At(root, PreloaderEntry);
             // Written in both modes, through a .new file that ReplaceFile swaps in, so a
             // half-written DLL never takes the final name.
             Directory.CreateDirectory(Path.GetDirectoryName(preloaderEntry)!);
@@ -440,14 +440,14 @@ namespace WelneRex.Patcher
             // Without a manifest entry for the patcher, expectedEntry is null and only its
             // presence is checked.
             var expectedEntry = files.Manifest.FirstOrDefault(m => m.Path == PreloaderEntrySource).Hash;
-            var actualEntry = Path.Combine(root, PreloaderEntry);
+            var actualEntry = At(root, PreloaderEntry);
             if (!File.Exists(actualEntry)) problems.Add("missing: BepInEx/patchers/WelneRex/WelneRex.Preloader.dll");
             else if (expectedEntry != null && Sha256(actualEntry) != expectedEntry) problems.Add("changed: BepInEx/patchers/WelneRex/WelneRex.Preloader.dll");
 
             // Runtime files
             foreach (var (rel, hash) in files.Manifest.Where(m => m.Path.StartsWith("WelneRex/", StringComparison.Ordinal)))
             {
-                var dest = Path.Combine(root, rel.Replace('/', '\\'));
+                var dest = At(root, rel.Replace('/', '\\'));
                 if (!File.Exists(dest)) problems.Add("missing: " + rel);
                 else if (Sha256(dest) != hash) problems.Add("changed: " + rel);
             }
@@ -519,7 +519,7 @@ namespace WelneRex.Patcher
                 log("Removed " + runtime);
             }
             // BepInEx patcher.
-            var patcher = Path.Combine(root, PreloaderEntryFolder);
+            var patcher = At(root, PreloaderEntryFolder);
             if (Directory.Exists(patcher))
             {
                 Directory.Delete(patcher, true);
@@ -679,6 +679,11 @@ namespace WelneRex.Patcher
             if (File.Exists(destination)) File.Replace(source, destination, null);
             else File.Move(source, destination);
         }
+
+        /// <summary>
+        /// Joins a Windows relative path to the game root with this system's separator.
+        /// </summary>
+        static string At(string root, string rel) => Path.Combine(root, rel.Replace('\\', Path.DirectorySeparatorChar));
 
         static void TryDeleteDirectory(string dir)
         {
