@@ -188,7 +188,6 @@ public class CatalogBehaviour : MonoBehaviour
         var prefab = new GameObject("Brick", typeof(PhysicalBehaviour));
         new GameObject("Brick detail", typeof(RemoveWhenModded)).transform.SetParent(prefab.transform);
         DontDestroyOnLoad(prefab);
-        prefab.SetActive(false);
         var brick = ScriptableObject.CreateInstance<SpawnableAsset>();
         brick.name = "Brick";
         brick.Prefab = prefab;
@@ -221,7 +220,6 @@ public class CatalogBehaviour : MonoBehaviour
         GameObject instance = Instantiate(asset.Prefab);
         instance.name = asset.name;
         instance.transform.position = position;
-        instance.SetActive(true);
         return instance;
     }
 
@@ -243,7 +241,6 @@ public sealed class ObjectState
         GameObject instance = Object.Instantiate(Asset.Prefab);
         instance.name = Asset.name;
         instance.transform.position = new Vector2(Position.x + offset.x, Position.y + offset.y);
-        instance.SetActive(true);
         CatalogBehaviour.SpawnedGameObjects.Add(instance);
         return instance;
     }
@@ -304,7 +301,6 @@ public class ProjectileLauncherBehaviour : MonoBehaviour
         GameObject projectile = Object.Instantiate(Projectile.Prefab);
         projectile.name = Projectile.name;
         projectile.transform.position = transform.position;
-        projectile.SetActive(true);
     }
 }
 
@@ -345,10 +341,15 @@ public static class MapRegistry
     internal static void Clear() => Maps.Clear();
 }
 
-// As in 1.28, the map list is built anew, with the game's own maps only.
+// As in 1.28, the map list is built anew in every scene, with the game's own maps only.
 public static class MapLoadStep
 {
     private static readonly Map Builtin = ScriptableObject.CreateInstance<Map>();
+
+    static MapLoadStep()
+    {
+        UnityEngine.SceneManagement.SceneManager.sceneLoaded += (scene, mode) => Load();
+    }
 
     public static void Load()
     {
