@@ -84,7 +84,7 @@ public class Mod
             return output.ToString().Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).Select(JObject.Parse).ToList();
         }
 
-        private static byte[] Build(string name, string source, params string[] references)
+        internal static byte[] Build(string name, string source, params string[] references)
         {
             var compilation = CSharpCompilation.Create(name, new[] { CSharpSyntaxTree.ParseText(source) },
                 references.Select(r => MetadataReference.CreateFromFile(r)), new CSharpCompilationOptions(OutputKind.DynamicallyLinkedLibrary));
