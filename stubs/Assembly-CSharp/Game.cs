@@ -72,9 +72,10 @@ public sealed class DialogButton
     }
 }
 
+// A dialog waits in Open until the player presses one of its buttons.
 public sealed class DialogBox
 {
-    internal static readonly List<DialogBox> Open = new List<DialogBox>();
+    public static readonly List<DialogBox> Open = new List<DialogBox>();
     public readonly string Text;
     public readonly DialogButton[] Buttons;
 

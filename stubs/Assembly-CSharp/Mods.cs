@@ -73,9 +73,12 @@ public static class ModLoader
     public static readonly List<ModMetaData> LoadedMods = new List<ModMetaData>();
     public static readonly Dictionary<ModMetaData, ModScript> ModScripts = new Dictionary<ModMetaData, ModScript>();
     public static readonly HashSet<ModMetaData> alreadyInitialisedMods = new HashSet<ModMetaData>();
-    // What a mod compiles against: every assembly the game has loaded from a file.
+    // What a mod compiles against: every assembly the game has loaded from a file, and the rest
+    // of the Managed folder, as Unity loads all of it.
     public static string[] assemblyLocations = AppDomain.CurrentDomain.GetAssemblies()
-        .Where(a => !a.IsDynamic && !string.IsNullOrEmpty(a.Location)).Select(a => a.Location).ToArray();
+        .Where(a => !a.IsDynamic && !string.IsNullOrEmpty(a.Location)).Select(a => a.Location)
+        .Concat(Directory.GetFiles(Path.GetDirectoryName(typeof(UnityEngine.Object).Assembly.Location), "*.dll"))
+        .GroupBy(Path.GetFileName, StringComparer.OrdinalIgnoreCase).Select(g => g.First()).ToArray();
 
     public static event Action OnModListChange;
 
@@ -392,8 +395,35 @@ public static class ModLoaderRegistry
     }
 }
 
+// One entry of the mod list: its texts, and its buttons, the first being the game's own switch.
 public class ModEntryUiBehaviour : MonoBehaviour
 {
+    public static ModEntryUiBehaviour Create(Mod mod)
+    {
+        var entry = new GameObject(mod.Info.Name).AddComponent<ModEntryUiBehaviour>();
+        entry.SubtitleText = Text(entry, "Subtitle");
+        entry.DescriptionText = Text(entry, "Description");
+        entry.StatusText = Text(entry, mod.Status);
+        entry.ButtonContainer = new GameObject("Buttons").transform;
+        entry.ButtonContainer.SetParent(entry.transform);
+        entry.AddButton(mod.Loader.IsEnabled(mod) ? "Disable" : "Enable", () =>
+        {
+            if (mod.Loader.IsEnabled(mod)) mod.Loader.Disable(mod);
+            else mod.Loader.Enable(mod);
+        });
+        mod.Loader.OnCreateModEntryUi(mod, entry);
+        return entry;
+    }
+
+    private static TextMeshProUGUI Text(ModEntryUiBehaviour entry, string text)
+    {
+        var go = new GameObject(text, typeof(TextMeshProUGUI));
+        go.transform.SetParent(entry.transform);
+        var label = go.GetComponent<TextMeshProUGUI>();
+        label.text = text;
+        return label;
+    }
+
     public TextMeshProUGUI SubtitleText;
     public TextMeshProUGUI DescriptionText;
     public TextMeshProUGUI StatusText;

@@ -63,7 +63,7 @@ namespace Steamworks.Ugc
 
         public bool IsDownloadPending { get => state.IsDownloadPending; set => state.IsDownloadPending = value; }
 
-        public string[] Tags { get => new List<string>(state.Tags).ToArray(); set => state.Tags.UnionWith(value); }
+        public string[] Tags { set => state.Tags.UnionWith(value); }
 
         public bool HasTag(string tag) => state.Tags.Contains(tag);
 

@@ -2,7 +2,8 @@
 // Unity Doorstop's part (doorstop_config.ini: when enabled, load target_assembly and call its
 // Doorstop.Entrypoint.Start) and Unity's part (load the game assembly from Managed/ unless it is
 // loaded already, run the loader's Awake, Start and loading coroutine, open a catalog, spawn its
-// items, quit), and no more.
+// items, quit), and no more. Steam is up when steam_workshop.txt lists subscribed items, one a
+// line: id, title, folder, tags and flags (installed, banned, unsubscribed, outdated), tab-separated.
 using System;
 using System.Collections;
 using System.IO;
@@ -51,6 +52,7 @@ internal static class Player
     {
         Assembly game = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == "Assembly-CSharp")
             ?? Assembly.LoadFrom(Path.Combine(Managed, "Assembly-CSharp.dll"));
+        Steam(game);
         new GameObject("Notifications").AddComponent(game.GetType("NotificationControllerBehaviour"));
         Component loader = new GameObject("Background item loader").AddComponent(game.GetType("BackgroundItemLoader"));
         Call(loader, "Start");
@@ -64,6 +66,28 @@ internal static class Player
             Console.WriteLine("spawned " + item.name);
         }
         Application.Quit();
+    }
+
+    private static void Steam(Assembly game)
+    {
+        if (!File.Exists("steam_workshop.txt"))
+            return;
+        game.GetType("SteamworksInitialiser").GetProperty("IsInitialised").SetValue(null, true, null);
+        var subscriptions = (System.Collections.Generic.List<Steamworks.Ugc.Item>)game.GetType("Workshop").GetField("Subscriptions").GetValue(null);
+        foreach (string[] line in File.ReadAllLines("steam_workshop.txt").Select(l => l.Split('\t')).Where(l => l.Length == 5))
+        {
+            string[] flags = line[4].Split(',');
+            subscriptions.Add(new Steamworks.Ugc.Item(ulong.Parse(line[0]))
+            {
+                Title = line[1],
+                Directory = line[2].Length > 0 ? Path.GetFullPath(line[2]) : null,
+                Tags = line[3].Split(','),
+                IsInstalled = flags.Contains("installed"),
+                IsBanned = flags.Contains("banned"),
+                IsSubscribed = !flags.Contains("unsubscribed"),
+                NeedsUpdate = flags.Contains("outdated"),
+            });
+        }
     }
 
     private static void Call(Component target, string method, params object[] arguments)

@@ -16,7 +16,18 @@ namespace UnityEngine
         internal bool destroyed;
         internal bool keepOnLoad;
 
-        public string name { get; set; }
+        private string ownName;
+
+        // A component's name is its object's.
+        public string name
+        {
+            get => this is Component c && c.gameObject != null ? c.gameObject.name : ownName;
+            set
+            {
+                if (this is Component c && c.gameObject != null) c.gameObject.name = value;
+                else ownName = value;
+            }
+        }
 
         public static implicit operator bool(Object o) => !IsGone(o);
 
@@ -127,7 +138,6 @@ namespace UnityEngine
         {
             var component = (Component)Activator.CreateInstance(type, true);
             component.gameObject = this;
-            component.name = name;
             components.Add(component);
             if (component is MonoBehaviour behaviour)
                 behaviour.Call("Awake");
