@@ -1,9 +1,11 @@
 // Stand-in for the game's player, People Playground.exe, started in the game folder. It does
 // Unity Doorstop's part (doorstop_config.ini: when enabled, load target_assembly and call its
-// Doorstop.Entrypoint.Start) and Unity's part (load the game assembly from Managed/ unless it is
-// loaded already, run the loader's Awake, Start and loading coroutine, open a catalog, spawn its
-// items, quit), and no more. Steam is up when steam_workshop.txt lists subscribed items, one a
-// line: id, title, folder, tags and flags (installed, banned, unsubscribed, outdated), tab-separated.
+// Doorstop.Entrypoint.Start) and Unity's part: load the game assembly from Managed/ unless it is
+// loaded already, open the menu scene (0: its canvas with the Information page, the notifications
+// and the loader), run a frame (the loader's Start and loading coroutine), open the map scene (1:
+// the catalog), spawn its items, run a frame, quit. Steam is up when steam_workshop.txt lists
+// subscribed items, one a line: id, title, folder, tags and flags (installed, banned,
+// unsubscribed, outdated), tab-separated.
 using System;
 using System.Collections;
 using System.IO;
@@ -11,9 +13,13 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 
 internal static class Player
 {
+    // An object, so that Player's fields need no UnityEngine before it resolves.
+    private static object catalog;
+
     private static readonly string Managed = Path.Combine(Directory.GetCurrentDirectory(), "People Playground_Data", "Managed");
 
     private static void Main()
@@ -53,19 +59,48 @@ internal static class Player
         Assembly game = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == "Assembly-CSharp")
             ?? Assembly.LoadFrom(Path.Combine(Managed, "Assembly-CSharp.dll"));
         Steam(game);
-        new GameObject("Notifications").AddComponent(game.GetType("NotificationControllerBehaviour"));
-        Component loader = new GameObject("Background item loader").AddComponent(game.GetType("BackgroundItemLoader"));
-        Call(loader, "Start");
+        SceneManager.sceneLoaded += (scene, mode) => Open(game, scene.buildIndex);
+        SceneManager.LoadScene(0);
+        foreach (string type in new[] { "NotificationControllerBehaviour", "BackgroundItemLoader" })
+            UnityEngine.Object.DontDestroyOnLoad(new GameObject(type, game.GetType(type)));
+        MonoBehaviour.Frame();
 
-        Component catalog = new GameObject("Catalog").AddComponent(game.GetType("CatalogBehaviour"));
+        SceneManager.LoadScene(1);
         var items = ((IEnumerable)catalog.GetType().GetField("spawnableSet").GetValue(catalog)).Cast<UnityEngine.Object>().ToList();
         Console.WriteLine("catalog: " + string.Join(", ", items.Select(i => i.name)));
         foreach (UnityEngine.Object item in items)
         {
-            Call(catalog, "Spawn", item, false);
+            Call((Component)catalog, "Spawn", item, false);
             Console.WriteLine("spawned " + item.name);
         }
+        MonoBehaviour.Frame();
         Application.Quit();
+    }
+
+    // What the game's scenes hold, as far as the runtime reaches them: the menu's Information
+    // page with its version lines, and the map's catalog.
+    private static void Open(Assembly game, int scene)
+    {
+        if (scene == 1)
+        {
+            catalog = new GameObject("Catalog", game.GetType("CatalogBehaviour")).GetComponent(game.GetType("CatalogBehaviour"));
+            new GameObject("Global", game.GetType("Global"));
+            return;
+        }
+        var canvas = new GameObject("Canvas");
+        var information = new GameObject("Information");
+        information.transform.SetParent(canvas.transform);
+        information.SetActive(false);
+        var page = new GameObject("Info");
+        page.transform.SetParent(information.transform);
+        foreach (string line in new[] { "version info", "version info (1)" })
+        {
+            var text = new GameObject(line, typeof(TMPro.TextMeshProUGUI));
+            text.transform.SetParent(page.transform);
+            text.GetComponent<TMPro.TextMeshProUGUI>().text = line == "version info" ? "Version 1.28.38" : "Made by the game's developers";
+            if (line == "version info")
+                text.AddComponent(game.GetType("VersionDisplay"));
+        }
     }
 
     private static void Steam(Assembly game)

@@ -1,7 +1,7 @@
 // Stand-in for Unity's UnityEngine.CoreModule: objects, components and a transform tree, with
-// only the members the project and the stand-in game call. No rendering, no physics, no frames:
-// Destroy makes an object false at once, AddComponent runs Awake, and StartCoroutine steps the
-// routine to its end before it returns.
+// only the members the project and the stand-in game call. No rendering, no physics: Destroy
+// makes an object false at once, AddComponent runs Awake, StartCoroutine steps the routine to its
+// end before it returns, and a frame (the player's) runs Start once for each behaviour.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -225,6 +225,21 @@ namespace UnityEngine
 
     public class MonoBehaviour : Behaviour
     {
+        private bool started;
+
+        // A frame: Start runs once for every live, enabled behaviour that hasn't started yet,
+        // including those added meanwhile.
+        internal static void Frame()
+        {
+            MonoBehaviour next;
+            while ((next = GameObject.Live().Where(g => g.activeInHierarchy).SelectMany(g => g.components)
+                .OfType<MonoBehaviour>().FirstOrDefault(b => !b.started && b.enabled && !b.destroyed)) != null)
+            {
+                next.started = true;
+                next.Call("Start");
+            }
+        }
+
         public Coroutine StartCoroutine(IEnumerator routine)
         {
             Coroutine.Run(routine);

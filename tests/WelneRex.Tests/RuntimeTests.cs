@@ -138,7 +138,11 @@ public static class NAME
                 Assert.Contains("Alpha: OnUnload", output);
                 Assert.True(File.Exists(game.PathOf("trustcache")));
                 int pid = int.Parse(Regex.Match(game.Log, @"started mod compiler, pid (\d+)").Groups[1].Value);
-                Assert.Throws<ArgumentException>(() => Process.GetProcessById(pid));
+                // A killed process may linger a moment until it is reaped.
+                bool gone = false;
+                for (int i = 0; i < 100 && !gone; i++, System.Threading.Thread.Sleep(100))
+                    gone = !File.Exists("/proc/" + pid + "/stat") || File.ReadAllText("/proc/" + pid + "/stat").Split(' ')[2] == "Z";
+                Assert.True(gone, "the compiler still runs");
             }
         }
     }
