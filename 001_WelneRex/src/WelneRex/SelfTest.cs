@@ -75,7 +75,7 @@ namespace WelneRex
             if (!LegacyPipeline.LoadedThisSession) problems.Add("legacy mods did not finish loading in 15 minutes");
 
             // Found by its exact text; the report records its parent, name and sibling index.
-            var credit = FindObjectsOfType<TextMeshProUGUI>().FirstOrDefault(t => t.text == "Patched by Kim Vale and Ori Lund in collaboration with Lakeside Games");
+            var credit = FindObjectsOfType<TextMeshProUGUI>().FirstOrDefault(t => t.text == MenuCredit.Text);
             results["creditLine"] = credit == null ? null : credit.transform.parent.name + "/" + credit.name + " (sibling " + credit.transform.GetSiblingIndex() + ")";
             if (credit == null) problems.Add("credit line missing from the Information page");
             yield return new WaitForSecondsRealtime(1.5f);
