@@ -90,7 +90,6 @@ internal static class Player
         var canvas = new GameObject("Canvas");
         var information = new GameObject("Information");
         information.transform.SetParent(canvas.transform);
-        information.SetActive(false);
         var page = new GameObject("Info");
         page.transform.SetParent(information.transform);
         foreach (string line in new[] { "version info", "version info (1)" })

@@ -36,10 +36,11 @@ namespace WelneRex.Tests
             Write("Mods/" + name + "/" + name + ".cs", script);
         }
 
-        // Starts the player in the folder and returns what it printed.
-        internal string Play() => Run("mono", "\"People Playground.exe\"", Root);
+        // Starts the player in the folder, with NAME=VALUE environment settings, and returns what
+        // it printed.
+        internal string Play(params string[] environment) => Run("mono", "\"People Playground.exe\"", Root, environment);
 
-        private static string Run(string program, string arguments, string folder)
+        private static string Run(string program, string arguments, string folder, params string[] environment)
         {
             var info = new ProcessStartInfo(program, arguments)
             {
@@ -48,6 +49,8 @@ namespace WelneRex.Tests
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
             };
+            foreach (string setting in environment)
+                info.EnvironmentVariables[setting.Substring(0, setting.IndexOf('='))] = setting.Substring(setting.IndexOf('=') + 1);
             using (var process = Process.Start(info))
             {
                 var error = process.StandardError.ReadToEndAsync();
