@@ -195,8 +195,6 @@ public static class ModAPI
 
     public static void Register(SpawnableModification modification) => ModificationManager.Modifications[modification] = Metadata;
 
-    public static void RegisterBackgroundScript(Type type) => ModificationManager.BackgroundScripts.Add(type);
-
     public static SpawnableAsset FindSpawnable(string name) => CatalogBehaviour.Main ? CatalogBehaviour.Main.GetSpawnable(name) : null;
 
     public static void InvokeItemSpawned(object sender, UserSpawnEventArgs args) => ModdingApi.Events.OnItemSpawned.Invoke(sender, args);

@@ -49,7 +49,7 @@ namespace Steamworks.Ugc
 
         public string Directory { get => state.Directory; set => state.Directory = value; }
 
-        public Result Result { get => state.Result; set => state.Result = value; }
+        public Result Result => state.Result;
 
         public bool IsSubscribed { get => state.IsSubscribed; set => state.IsSubscribed = value; }
 
@@ -59,9 +59,9 @@ namespace Steamworks.Ugc
 
         public bool NeedsUpdate { get => state.NeedsUpdate; set => state.NeedsUpdate = value; }
 
-        public bool IsDownloading { get => state.IsDownloading; set => state.IsDownloading = value; }
+        public bool IsDownloading => state.IsDownloading;
 
-        public bool IsDownloadPending { get => state.IsDownloadPending; set => state.IsDownloadPending = value; }
+        public bool IsDownloadPending => state.IsDownloadPending;
 
         public string[] Tags { set => state.Tags.UnionWith(value); }
 
