@@ -1,7 +1,5 @@
 extern alias patcher;
 
-using Microsoft.CodeAnalysis;
-using Microsoft.CodeAnalysis.CSharp;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -29,13 +27,12 @@ namespace WelneRex.Tests
         }
 
         // Another Doorstop target, which prints when it starts.
-        private static void OtherTarget(GameFolder game)
+        internal static void OtherTarget(GameFolder game)
         {
-            var other = CSharpCompilation.Create("Other", new[] { CSharpSyntaxTree.ParseText(
-                "namespace Doorstop { public static class Entrypoint { public static void Start() { System.Console.WriteLine(\"other target started\"); } } }") },
-                new[] { MetadataReference.CreateFromFile(typeof(object).Assembly.Location) }, new CSharpCompilationOptions(OutputKind.DynamicallyLinkedLibrary));
             Directory.CreateDirectory(game.PathOf("Other"));
-            Assert.True(other.Emit(game.PathOf("Other/Other.dll")).Success);
+            File.WriteAllBytes(game.PathOf("Other/Other.dll"), CompilerServerTests.Build("Other",
+                "namespace Doorstop { public static class Entrypoint { public static void Start() { System.Console.WriteLine(\"other target started\"); } } }",
+                typeof(object).Assembly.Location));
         }
 
         private static void BepInEx(GameFolder game)

@@ -1,5 +1,3 @@
-using Microsoft.CodeAnalysis;
-using Microsoft.CodeAnalysis.CSharp;
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -31,11 +29,7 @@ public static class NAME
         {
             using (var game = new GameFolder())
             {
-                var other = CSharpCompilation.Create("Other", new[] { CSharpSyntaxTree.ParseText(
-                    "namespace Doorstop { public static class Entrypoint { public static void Start() { System.Console.WriteLine(\"other target started\"); } } }") },
-                    new[] { MetadataReference.CreateFromFile(typeof(object).Assembly.Location) }, new CSharpCompilationOptions(OutputKind.DynamicallyLinkedLibrary));
-                Directory.CreateDirectory(game.PathOf("Other"));
-                Assert.True(other.Emit(game.PathOf("Other/Other.dll")).Success);
+                PatcherTests.OtherTarget(game);
                 game.Write("WelneRex/install.ini", "chain=Other\\Other.dll\r\n");
 
                 string first = game.Play();
