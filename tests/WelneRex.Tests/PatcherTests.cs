@@ -158,7 +158,10 @@ namespace WelneRex.Tests
             {
                 DoorstopStarts(game, "Other\\Other.dll");
                 string ini = File.ReadAllText(game.PathOf("doorstop_config.ini"));
+                // The second Patch updates the install and keeps the first one's backup.
                 Assert.Throws<InvalidOperationException>(() => Patcher().Patch(game.Root, Check(game), true));
+                Assert.Throws<InvalidOperationException>(() => Patcher().Patch(game.Root, Check(game), true));
+                Assert.DoesNotContain(log, line => line.Contains("backup of the files from before the first install is missing"));
                 Assert.Throws<InvalidOperationException>(() => Patcher().Patch(lost.Root, Check(lost), true));
                 Directory.Delete(lost.PathOf("WelneRex-backup"), true);
 

@@ -236,7 +236,7 @@ namespace WelneRex.Patcher
                 // Stored relative to root. For example, root C:\Games\PPG and backup
                 // C:\Games\PPG\WelneRex-backup\<stamp> give WelneRex-backup\<stamp>; Restore
                 // combines it with root again.
-                config.Backup = backup.Substring(root.Length).TrimStart('\\');
+                config.Backup = backup.Substring(root.Length).TrimStart('\\', Path.DirectorySeparatorChar);
                 log($"Backed up the original Doorstop files to {backup}");
 
                 // A disabled Doorstop would start nothing, so nothing is chained.
