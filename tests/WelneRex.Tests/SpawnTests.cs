@@ -78,16 +78,21 @@ public static class Paster
     public static void Main()
     {
         ModAPI.Register(new Modification { OriginalItem = ModAPI.FindSpawnable(""Brick""), NameOverride = ""Pasted brick"",
-            BeforeSpawn = g => Debug.Log(""before: "" + g.name), AfterSpawn = g => Debug.Log(""after: "" + g.name + "", "" + g.transform.childCount + "" children"") });
+            BeforeSpawn = g => { Debug.Log(""before: "" + g.name); new ObjectState { Asset = ModAPI.FindSpawnable(""Inner brick"") }.CreateNew(new Vector2(0, 0), false); },
+            AfterSpawn = g => Debug.Log(""after: "" + g.name + "", "" + g.transform.childCount + "" children"") });
+        ModAPI.Register(new Modification { OriginalItem = ModAPI.FindSpawnable(""Brick""), NameOverride = ""Inner brick"",
+            AfterSpawn = g => Debug.Log(""inner after: "" + g.name) });
     }
 }");
 
                 string output = game.Play();
 
-                // The catalog spawn, the pasted copy and the projectile each run both hooks once.
+                // The catalog spawn, the pasted copy and the projectile each run both hooks once,
+                // and the item each one's BeforeSpawn pastes gets its own AfterSpawn.
                 Assert.Equal(2, Count(output, "before: Brick(Clone)"));
                 Assert.Equal(1, Count(output, "before: Pasted brick"));
                 Assert.Equal(3, Count(output, "after: Pasted brick, 1 children"));
+                Assert.Equal(4, Count(output, "inner after: Inner brick"));
                 Assert.Contains("pasted Pasted brick", output);
             }
         }

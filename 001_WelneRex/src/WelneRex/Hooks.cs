@@ -229,8 +229,17 @@ namespace WelneRex
 
         private static UnityEngine.Object BeforeSpawn(UnityEngine.Object instance)
         {
-            spawningInstance = instance as GameObject;
-            return spawningInstance != null ? LegacyApi.BeforeSpawnHook(spawningInstance, spawningAsset) : instance;
+            // A spawn inside BeforeSpawn sets these too; the outer item's are put back after it.
+            SpawnableAsset asset = spawningAsset;
+            GameObject spawned = spawningInstance = instance as GameObject;
+            if (spawned == null)
+            {
+                return instance;
+            }
+            GameObject result = LegacyApi.BeforeSpawnHook(spawned, asset);
+            spawningAsset = asset;
+            spawningInstance = spawned;
+            return result;
         }
 
         private static void AfterNamed()
