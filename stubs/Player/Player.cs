@@ -78,13 +78,14 @@ internal static class Player
     }
 
     // What the game's scenes hold, as far as the runtime reaches them: the menu's Information
-    // page with its version lines, and the map's catalog.
+    // page with its version lines, and the map's catalog and thumbnail maker.
     private static void Open(Assembly game, int scene)
     {
         if (scene == 1)
         {
             catalog = new GameObject("Catalog", game.GetType("CatalogBehaviour")).GetComponent(game.GetType("CatalogBehaviour"));
             new GameObject("Global", game.GetType("Global"));
+            new GameObject("Thumbnails", game.GetType("ThumbnailCreator"));
             return;
         }
         var canvas = new GameObject("Canvas");

@@ -124,7 +124,6 @@ public static class Old
             CatalogBehaviour.PerformAfterSpawn(""Old brick"", target);
             CatalogBehaviour.PerformBeforeSpawn(e.Asset, target);
             CatalogBehaviour.PerformMod(""No such item"", target);
-            new GameObject(""thumbnails"").AddComponent<ThumbnailCreator>();
             var states = new[] { new ObjectState { Asset = e.Asset } };
             ContraptionSerialiser.SaveContraption(""Pile"", states);
             ContraptionSerialiser.SaveThumbnail(states, ""Pile"");
