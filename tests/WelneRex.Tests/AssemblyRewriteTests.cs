@@ -75,15 +75,18 @@ public static class Loader { public static void Main() {
             using (var game = new GameFolder())
             {
                 byte[] broken = Dlls(game, "Broken").Old;
-                // The metadata past the headers is overwritten; the names the check looks for stay.
-                for (int i = 0x200; i < 0x260; i++) broken[i] = 0xFF;
+                // Run's body header is made invalid: the compiler's reader fails on it, while Mono
+                // reads a body only when it runs one. Roslyn puts .text at RVA 0x2000, file offset 0x200.
+                using (var module = Mono.Cecil.ModuleDefinition.ReadModule(new MemoryStream(broken)))
+                    broken[module.GetType("Broken").Methods.Single(m => m.Name == "Run").RVA - 0x2000 + 0x200] = 0;
                 game.Mod("Loader", @"public static class Loader { public static void Main() {
-    try { System.Reflection.Assembly.Load(System.Convert.FromBase64String(""" + Convert.ToBase64String(broken) + @""")); UnityEngine.Debug.Log(""loaded""); }
+    try { UnityEngine.Debug.Log(""loaded "" + System.Reflection.Assembly.Load(System.Convert.FromBase64String(""" + Convert.ToBase64String(broken) + @""")).GetType(""Broken"")); }
     catch (System.Exception e) { UnityEngine.Debug.Log(""load failed: "" + e.GetType().Name); } } }");
 
                 string output = game.Play();
 
                 Assert.Contains("WARN  could not update an assembly loaded from memory: ", game.Log);
+                Assert.Contains("loaded Broken", output);
             }
         }
     }

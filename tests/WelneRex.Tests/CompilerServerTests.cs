@@ -207,13 +207,20 @@ public static class Pack
         [Fact]
         public void TheServerEndsWhenItsParentProcessEnds()
         {
-            var parent = Process.Start(new ProcessStartInfo("sleep", "1") { UseShellExecute = false });
+            var parent = Process.Start(new ProcessStartInfo("sleep", "600") { UseShellExecute = false });
             var server = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "WelneRex.Compiler.exe") + "\" --server --parent " + parent.Id)
             {
                 UseShellExecute = false,
                 RedirectStandardInput = true,
+                RedirectStandardOutput = true,
             });
+            server.StandardInput.WriteLine(JsonConvert.SerializeObject(Compile(1, Mod("first", ("Mod.cs", LegacyMod)))));
+            server.StandardInput.Flush();
 
+            Assert.Equal(1, (int)JObject.Parse(server.StandardOutput.ReadLine())["Reply"]["State"]);
+            Assert.False(server.HasExited, "the compiler ended while its parent ran");
+            parent.Kill();
+            parent.WaitForExit();
             Assert.True(server.WaitForExit(30000), "the compiler still runs after its parent ended");
             Assert.Equal(0, server.ExitCode);
         }
