@@ -46,7 +46,7 @@ namespace WelneRex.Compiler
 
             var source_trees = new List<(string Source, string File)>();
             if (!string.IsNullOrWhiteSpace(instructions.InsertSourceB64))
-                source_trees.Add((Encoding.ASCII.GetString(Convert.FromBase64String(instructions.InsertSourceB64)), ""));
+                source_trees.Add((Encoding.UTF8.GetString(Convert.FromBase64String(instructions.InsertSourceB64)), ""));
 
             // Cleared before any check, so a rejected compile never leaves an earlier build's
             // output behind.

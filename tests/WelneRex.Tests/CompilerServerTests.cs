@@ -58,7 +58,7 @@ public class Mod
             return folder;
         }
 
-        private object Compile(int id, string folder, bool rejectShady = false, bool workshop = false, bool allowHighRisk = false) => new
+        private object Compile(int id, string folder, bool rejectShady = false, bool workshop = false, bool allowHighRisk = false, string insert = null) => new
         {
             Op = "compile",
             Id = id,
@@ -74,6 +74,7 @@ public class Mod
                 Directory = folder,
                 RejectShadyCode = rejectShady,
                 FromWorkshop = workshop,
+                InsertSourceB64 = insert == null ? null : Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(insert)),
             },
         };
 
@@ -100,7 +101,7 @@ public class Mod
             string first = Mod("first", ("Mod.cs", LegacyMod));
             string second = Mod("second", ("Mod.cs", "public class Mod { public static void Main() { UnityEngine.Debug.Log(GameVersion.Version); } }"));
 
-            var replies = Serve(Compile(1, first), Compile(2, second));
+            var replies = Serve(Compile(1, first), Compile(2, second, insert: "public static class Greeting { public const string Text = \"Café crème\"; }"));
 
             Assert.Equal(new[] { 1, 2 }, replies.Select(r => (int)r["Id"]));
             Assert.All(replies, r => Assert.Equal(1, (int)r["Reply"]["State"]));
@@ -112,7 +113,8 @@ public class Mod
                 Assert.Contains(module.GetMemberReferences(), m => m.DeclaringType.FullName == "WelneRex.LegacyApi" && m.Name == "CatalogBehaviour_PerformMod");
                 Assert.Contains(module.AssemblyReferences, r => r.Name == "WelneRex.Runtime");
             }
-            Assert.True(File.Exists(Path.Combine(root, "out2.dll")));
+            using (var module = ModuleDefinition.ReadModule(Path.Combine(root, "out2.dll")))
+                Assert.Equal("Café crème", module.GetType("Greeting").Fields.Single(f => f.Name == "Text").Constant);
         }
 
         [Fact]
