@@ -144,7 +144,7 @@ public static class Menu
     ModAPI.Register(new Modification { OriginalItem = ModAPI.FindSpawnable(""Brick""), NameOverride = ""Alpha brick"", AfterSpawn = g => { } }); } }");
                 string report = game.PathOf("report.json");
 
-                game.Play("WELNEREX_SELFTEST=" + report, "WELNEREX_SELFTEST_SCRIPT=spawn|Alpha brick|1|2;mod|Alpha");
+                game.Play("WELNEREX_SELFTEST=" + report, "WELNEREX_SELFTEST_SCRIPT=spawn|Alpha brick|1|2;waitwhile|No.Such|Flag|1;mod|Alpha");
 
                 var results = JObject.Parse(File.ReadAllText(report));
                 Assert.True((bool)results["loaded"]);
@@ -152,6 +152,8 @@ public static class Menu
                 Assert.Equal(1, (int)results["catalogItemsFromLegacyMods"]);
                 Assert.True((bool)results["spawned"][0]["afterSpawnRan"]);
                 Assert.Equal("spawn|Alpha brick|1|2 -> Alpha brick", (string)results["script"][0]);
+                Assert.Equal("waitwhile|No.Such|Flag|1 -> error: InvalidOperationException: no type No.Such", (string)results["script"][1]);
+                Assert.StartsWith("mod|Alpha -> active=True", (string)results["script"][2]);
                 Assert.Empty(results["problems"]);
                 Assert.True(File.Exists(game.PathOf("report.information.png")));
             }

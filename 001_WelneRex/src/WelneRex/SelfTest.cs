@@ -124,13 +124,14 @@ namespace WelneRex
                 var shots = Environment.GetEnvironmentVariable("WELNEREX_SELFTEST_SHOTS");
                 if (!string.IsNullOrEmpty(shots)) foreach (var spec in shots.Split(';'))
                     {
-                        // Entries not of the form NAME:X,Y,SIZE are skipped. "menu:0,5,12" centres
+                        // Entries not of the form NAME:X,Y,SIZE, or whose X, Y or SIZE is not a
+                        // number, are skipped. "menu:0,5,12" centres
                         // on (0, 5) with orthographic size 12 and writes the report path with
                         // ".menu.png".
                         var p = spec.Split(':');
                         if (p.Length != 2) continue;
                         var a = p[1].Split(',');
-                        if (a.Length != 3) continue;
+                        if (a.Length != 3 || !a.All(v => float.TryParse(v.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out _))) continue;
                         foreach (var f in Shot(p[0], a[0], a[1], a[2])) yield return f;
                     }
 
@@ -150,7 +151,7 @@ namespace WelneRex
                         var output = "ok";
                         // C# forbids yield inside a try with a catch, so steps that span frames
                         // only build an enumerable here, and it is run after the log line is
-                        // added.
+                        // added; an error while it runs ends the step and becomes its output.
                         IEnumerable wait = null;
                         try
                         {
@@ -188,7 +189,21 @@ namespace WelneRex
                             Log.Warn("self-test step " + raw + ": " + (e.InnerException ?? e));
                         }
                         log.Add(raw + " -> " + output);
-                        if (wait != null) foreach (var w in wait) yield return w;
+                        if (wait != null)
+                        {
+                            var frames = wait.GetEnumerator();
+                            while (true)
+                            {
+                                try { if (!frames.MoveNext()) break; }
+                                catch (Exception e)
+                                {
+                                    log[log.Count - 1] = raw + " -> error: " + e.GetType().Name + ": " + e.Message;
+                                    Log.Warn("self-test step " + raw + ": " + e);
+                                    break;
+                                }
+                                yield return frames.Current;
+                            }
+                        }
                         // Each step gets at least one frame of its own.
                         yield return null;
                     }
