@@ -85,12 +85,16 @@ namespace WelneRex
                         return cached ?? data;
                     }
                 }
-                if (!Directory.Exists(CacheFolder))
+                // Locked, so a second thread can't drop the folder another has just made.
+                lock (MemoryCache)
                 {
-                    // a new runtime version (or a first install) is the only
-                    // reason entries disappear; drop all the old ones
-                    DropOldCaches();
-                    Directory.CreateDirectory(CacheFolder);
+                    if (!Directory.Exists(CacheFolder))
+                    {
+                        // a new runtime version (or a first install) is the only
+                        // reason entries disappear; drop all the old ones
+                        DropOldCaches();
+                        Directory.CreateDirectory(CacheFolder);
+                    }
                 }
                 // The .dll file holds the rewritten bytes. An empty .same file records that
                 // rewriting changed nothing.

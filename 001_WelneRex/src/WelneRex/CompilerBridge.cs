@@ -239,7 +239,11 @@ namespace WelneRex
             catch
             {
             }
-            // The fields are cleared even if Kill throws, so EnsureRunning always starts fresh.
+            // The old process's handle and input pipe are released (a broken pipe may throw on
+            // closing), and the fields are cleared even if Kill throws, so EnsureRunning always
+            // starts fresh.
+            try { input?.Dispose(); } catch { }
+            process?.Dispose();
             process = null;
             input = null;
         }

@@ -114,7 +114,7 @@ sealed class LegacyModLoader : IModLoader, IDisposable {
       ui.AddButton("Recompile", () => Reload(mod));
       if (meta.Suspicious) ui.AddButton("Accept risk", () => TrustMod(mod));
     }
-    var workshopId = meta.UGCIdentity ?? meta.CreatorUGCIdentity;
+    var workshopId = !string.IsNullOrWhiteSpace(meta.UGCIdentity) ? meta.UGCIdentity : meta.CreatorUGCIdentity;
     if (!string.IsNullOrWhiteSpace(workshopId))
       ui.AddButton("Workshop", () => Application.OpenURL("steam://url/CommunityFilePage/" + workshopId));
   }

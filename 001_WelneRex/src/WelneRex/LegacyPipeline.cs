@@ -242,8 +242,9 @@ namespace WelneRex
                     // the background.
                     ProcessModCompilationResult(compiled, meta);
 
-                    // A Workshop mod is active only when its id is listed in externalactives.
-                    meta.Active = activeWorkshopIds.Contains(meta.UGCIdentity);
+                    // A Workshop mod is active only when its id is listed in externalactives and
+                    // it compiled and loaded.
+                    meta.Active = !meta.HasErrors && activeWorkshopIds.Contains(meta.UGCIdentity);
                 }
             }
 
