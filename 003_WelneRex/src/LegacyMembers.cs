@@ -274,9 +274,11 @@ namespace WelneRex
                             && f.Name == field.Name && f.FieldType.FullName == field.FieldType.FullName)
                         .ToList();
                     // The field goes only if every store in the static constructor is a stsfld fed
-                    // directly by a newobj; any other shape keeps the field and reports false.
+                    // directly by a newobj of a parameterless constructor, so removing the pair
+                    // leaves no argument behind; any other shape keeps the field and reports false.
                     if (stores.Any(i =>
-                        il[i].OpCode != OpCodes.Stsfld || il[i - 1].OpCode != OpCodes.Newobj))
+                        il[i].OpCode != OpCodes.Stsfld || il[i - 1].OpCode != OpCodes.Newobj
+                        || ((MethodReference)il[i - 1].Operand).Parameters.Count != 0))
                         return false;
                     var rewrite = cctor.Body.GetILProcessor();
                     // Removing from the highest index down keeps the lower indices valid. With

@@ -1,4 +1,7 @@
+using Mono.Cecil;
+using Mono.Cecil.Cil;
 using Newtonsoft.Json.Linq;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -77,6 +80,39 @@ namespace WelneRex.Tests
                 Assert.Contains("asked to stand down after C# mods started loading; staying on", during.Log);
                 Assert.Contains("Alpha: OnLoad", stayed);
                 Assert.DoesNotContain("couldn't be paused", stayed);
+            }
+        }
+
+        [Fact]
+        public void AGameRePpgPatchedWithASizedCopyOfModificationsStillRegistersMods()
+        {
+            using (var game = new GameFolder())
+            {
+                // RE_PPG's Modification, and its copy of ModificationManager.Modifications made
+                // with a capacity in the static constructor.
+                string path = game.PathOf("People Playground_Data/Managed/Assembly-CSharp.dll");
+                using (var module = ModuleDefinition.ReadModule(new MemoryStream(File.ReadAllBytes(path))))
+                {
+                    var modification = new TypeDefinition("", "Modification", TypeAttributes.Public, module.GetType("SpawnableModification"));
+                    module.Types.Add(modification);
+                    var manager = module.GetType("ModificationManager");
+                    var copy = new FieldDefinition("Modifications", FieldAttributes.Public | FieldAttributes.Static,
+                        new GenericInstanceType(module.ImportReference(typeof(Dictionary<,>))) { GenericArguments = { modification, module.GetType("ModMetaData") } });
+                    manager.Fields.Add(copy);
+                    var sized = new MethodReference(".ctor", module.TypeSystem.Void, copy.FieldType) { HasThis = true };
+                    sized.Parameters.Add(new ParameterDefinition(module.TypeSystem.Int32));
+                    var il = manager.Methods.Single(m => m.IsConstructor && m.IsStatic).Body.GetILProcessor();
+                    il.InsertBefore(il.Body.Instructions.Last(), il.Create(OpCodes.Ldc_I4, 16));
+                    il.InsertBefore(il.Body.Instructions.Last(), il.Create(OpCodes.Newobj, sized));
+                    il.InsertBefore(il.Body.Instructions.Last(), il.Create(OpCodes.Stsfld, copy));
+                    module.Write(path);
+                }
+                game.Mod("Alpha", @"public static class Alpha { public static void Main() {
+    ModAPI.Register(new SpawnableModification { OriginalItem = ModAPI.FindSpawnable(""Brick""), NameOverride = ""Alpha brick"", AfterSpawn = g => UnityEngine.Debug.Log(""Alpha: AfterSpawn"") }); } }");
+
+                string output = game.Play();
+
+                Assert.Contains("Alpha: AfterSpawn", output);
             }
         }
 
