@@ -115,8 +115,9 @@ internal sealed class BuildCheck
 		try { data = PatcherFiles.Open().ReadFile("WelneRex/WelneRex.Runtime.dll"); }
 		catch { return; } // no runtime in this build
 
-		// Other assemblies the runtime references are looked up in the game's folder.
-		GameResolver resolver = new GameResolver(game, System.IO.Path.GetDirectoryName(this.Path));
+		// Other assemblies the runtime references are looked up in the game's folder; the ones
+		// it opened there are closed with it.
+		using(GameResolver resolver = new GameResolver(game, System.IO.Path.GetDirectoryName(this.Path)))
 		using(ModuleDefinition runtime = ModuleDefinition.ReadModule(new MemoryStream(data), new ReaderParameters { AssemblyResolver = resolver, InMemory = true }))
 		{
 			// The sorted set removes duplicates and keeps the report order stable.
