@@ -110,7 +110,7 @@ namespace WelneRex.Compiler {
 
                 // Redirected calls go to LegacyApi in the shim's runtime assembly.
                 TypeReference shimType = new TypeReference(
-                    "WelneRex", "LegacyApi", module, ShimAssemblyReference(module)
+                    LegacyAbi.ShimNamespace, LegacyAbi.ShimType, module, ShimAssemblyReference(module)
                 );
 
                 // Calls onto moved methods

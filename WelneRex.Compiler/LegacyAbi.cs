@@ -10,17 +10,13 @@ namespace WelneRex.Compiler {
 
         /// Where the shim lives: LegacyApi in the WelneRex.Runtime assembly.
         internal const string ShimAssembly = "WelneRex.Runtime";
-        /// <summary>
-        /// AbiRewriter spells "WelneRex" and "LegacyApi" literally, so changing these constants
-        /// alone does not move the redirect target.
-        /// </summary>
         internal const string ShimNamespace = "WelneRex";
         internal const string ShimType = "LegacyApi";
 
         // Type names used in the redirect table.
         private const string Asset = "SpawnableAsset";
-        private const string Go = "UnityEngine.GameObject";
-        private const string Str = "System.String";
+        private const string GameObject = "UnityEngine.GameObject";
+        private const string String = "System.String";
         private const string Void = "System.Void";
         private const string States = "ObjectState[]";
 
@@ -54,16 +50,16 @@ namespace WelneRex.Compiler {
         // Calls matched on their 0.2 signature that, where they no longer resolve,
         // go to a static on the shim instead.
         internal static readonly Redirect[] Redirects = new Redirect[] {
-            new Redirect("CatalogBehaviour", "PerformMod", new string[] { "SpawnableAsset", "UnityEngine.GameObject" }, "System.Void", "CatalogBehaviour_PerformMod"),
-            new Redirect("CatalogBehaviour", "PerformMod", new string[] { "System.String", "UnityEngine.GameObject" }, "System.Void", "CatalogBehaviour_PerformMod"),
-            new Redirect("CatalogBehaviour", "PerformAfterSpawn", new string[] { "SpawnableAsset", "UnityEngine.GameObject" }, "System.Void", "CatalogBehaviour_PerformAfterSpawn"),
-            new Redirect("CatalogBehaviour", "PerformAfterSpawn", new string[] { "System.String", "UnityEngine.GameObject" }, "System.Void", "CatalogBehaviour_PerformAfterSpawn"),
-            new Redirect("CatalogBehaviour", "PerformBeforeSpawn", new string[] { "SpawnableAsset", "UnityEngine.GameObject" }, "System.Void", "CatalogBehaviour_PerformBeforeSpawn"),
+            new Redirect("CatalogBehaviour", "PerformMod", new string[] { Asset, GameObject }, Void, "CatalogBehaviour_PerformMod"),
+            new Redirect("CatalogBehaviour", "PerformMod", new string[] { String, GameObject }, Void, "CatalogBehaviour_PerformMod"),
+            new Redirect("CatalogBehaviour", "PerformAfterSpawn", new string[] { Asset, GameObject }, Void, "CatalogBehaviour_PerformAfterSpawn"),
+            new Redirect("CatalogBehaviour", "PerformAfterSpawn", new string[] { String, GameObject }, Void, "CatalogBehaviour_PerformAfterSpawn"),
+            new Redirect("CatalogBehaviour", "PerformBeforeSpawn", new string[] { Asset, GameObject }, Void, "CatalogBehaviour_PerformBeforeSpawn"),
 
-            new Redirect("ContraptionSerialiser", "SaveContraption", new string[] { "System.String", "ObjectState[]" }, "System.Void", "ContraptionSerialiser_SaveContraption"),
-            new Redirect("ContraptionSerialiser", "SaveThumbnail", new string[] { "ObjectState[]", "System.String" }, "System.Void", "ContraptionSerialiser_SaveThumbnail"),
-            new Redirect("ClipboardControllerBehaviour", "get_ObjectStateInClipboard", new string[0], "ObjectState[]", "ClipboardControllerBehaviour_get_ObjectStateInClipboard", true),
-            new Redirect("ClipboardControllerBehaviour", "set_ObjectStateInClipboard", new string[] { "ObjectState[]" }, "System.Void", "ClipboardControllerBehaviour_set_ObjectStateInClipboard", true)
+            new Redirect("ContraptionSerialiser", "SaveContraption", new string[] { String, States }, Void, "ContraptionSerialiser_SaveContraption"),
+            new Redirect("ContraptionSerialiser", "SaveThumbnail", new string[] { States, String }, Void, "ContraptionSerialiser_SaveThumbnail"),
+            new Redirect("ClipboardControllerBehaviour", "get_ObjectStateInClipboard", new string[0], States, "ClipboardControllerBehaviour_get_ObjectStateInClipboard", true),
+            new Redirect("ClipboardControllerBehaviour", "set_ObjectStateInClipboard", new string[] { States }, Void, "ClipboardControllerBehaviour_set_ObjectStateInClipboard", true)
         };
 
         /// <summary>

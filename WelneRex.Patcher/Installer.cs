@@ -152,7 +152,7 @@ namespace WelneRex.Patcher
             s.DoorstopIsOurs = s.DoorstopTarget != null &&
                                NormalizeRel(s.DoorstopTarget) == NormalizeRel(RuntimeTarget);
             s.FilesPresent = File.Exists(At(root, RuntimeTarget));
-            s.Config = InstallConfig.Read(Path.Combine(root, "WelneRex", "install.ini"));
+            s.Config = InstallConfig.Read(Path.Combine(root, InstallConfig.FolderName, InstallConfig.FileName));
             s.PpgUnlockPresent = File.Exists(Path.Combine(root, "PPGUnlock", "PPGUnlock.dll"));
             s.BepInExPresent = File.Exists(At(root, BepInExPreloader));
             // BepInEx counts as running only when Doorstop is enabled and targets its preloader.
@@ -283,7 +283,7 @@ namespace WelneRex.Patcher
             files.VerifyFolder("WelneRex/", stagingFolder);
             // Write this install's record straight into the staged folder, so there is never a moment
             // (mid-patch or a crash inside it) when install.ini describes a runtime that isn't complete.
-            config.Write(Path.Combine(stagingFolder, "install.ini"));
+            config.Write(Path.Combine(stagingFolder, InstallConfig.FileName));
 
             if (Directory.Exists(finalFolder))
             {

@@ -65,7 +65,7 @@ namespace WelneRex
                 + (StartedByBepInEx ? "BepInEx" : "Doorstop") + ")");
 
             // Read before Chain, and before any compiler request reads Config.AllowHighRiskCode.
-            Config = InstallConfig.Read(Path.Combine(OwnFolder, "install.ini"));
+            Config = InstallConfig.Read(Path.Combine(OwnFolder, InstallConfig.FileName));
 
             // Hooked before anything below loads, so shared libraries and DLLs beside the runtime
             // resolve.

@@ -66,7 +66,7 @@ namespace WelneRex
                 {
                     return new CompileResponse
                     {
-                        State = 2,
+                        State = CompileState.Failed,
                         Message = string.Format("Compilation timeout! Mod took over {0} seconds to compile and will be ignored.", (int)timeout.TotalSeconds),
                     };
                 }
@@ -75,14 +75,14 @@ namespace WelneRex
                 if (response == null)
                 {
                     // JSON for a missing Reply comes back as null, not as state 0
-                    response = new CompileResponse { State = 2, Message = "Invalid reply from compiler" };
+                    response = new CompileResponse { State = CompileState.Failed, Message = "Invalid reply from compiler" };
                 }
                 return response;
             }
             catch (Exception e)
             {
                 Log.Error("compiler request failed", e);
-                return new CompileResponse { State = 2, Message = "The mod compiler failed: " + e.Message };
+                return new CompileResponse { State = CompileState.Failed, Message = "The mod compiler failed: " + e.Message };
             }
         }
 
