@@ -85,14 +85,13 @@ namespace WelneRex.Compiler {
 
             for (int entry = 0; ; entry++) {
                 // Each descriptor is 20 bytes, so entry 3 starts at the directory RVA plus 60.
-                int base_rva = dir.RelativeVirtualAddress + entry * 20;
-                int name_rva = ReadInt32(pe, headers, base_rva + 12, image); // Name, at offset 12
-                int name_null = ReadInt32(pe, headers, base_rva, image) | ReadInt32(pe, headers, base_rva + 16, image); // OriginalFirstThunk | FirstThunk
+                int baseRva = dir.RelativeVirtualAddress + entry * 20;
+                int nameRva = ReadInt32(pe, headers, baseRva + 12, image); // Name, at offset 12
                 // The walk stops at a zero name RVA. The entry cap keeps a table with no
                 // terminator from looping indefinitely.
-                if ((name_rva == 0 && name_null == 0) || name_rva == 0 || entry > 4096) break;
+                if (nameRva == 0 || entry > 4096) break;
 
-                string name = ReadString(pe, headers, name_rva, image); // the imported DLL's name
+                string name = ReadString(pe, headers, nameRva, image); // the imported DLL's name
                 if (name != null) names.Add(name);
             }
             return names;

@@ -160,9 +160,9 @@ namespace WelneRex.Compiler
                     module.TypeSystem.Object));
             }
 
-            var buffer2 = new MemoryStream();
-            module.Write(buffer2);
-            return buffer2.ToArray();
+            var output = new MemoryStream();
+            module.Write(output);
+            return output.ToArray();
         }
 
         static void StubBody(MethodDefinition method)
@@ -198,9 +198,9 @@ namespace WelneRex.Compiler
             {
                 // Anything else is looked up in the assemblies the game references,
                 // resolved through the module's resolver and imported into the facade.
-                foreach (var name2 in module.AssemblyReferences)
+                foreach (var reference in module.AssemblyReferences)
                 {
-                    var definition = module.AssemblyResolver.Resolve(name2)
+                    var definition = module.AssemblyResolver.Resolve(reference)
                         ?.MainModule.GetType(name);
                     if (definition is null)
                         continue;

@@ -44,9 +44,9 @@ namespace WelneRex.Compiler
         {
             CompileReply Rejection(string message) => new CompileReply { ID = instructions.ID, State = 2, Message = message };
 
-            var source_trees = new List<(string Source, string File)>();
+            var sources = new List<(string Source, string File)>();
             if (!string.IsNullOrWhiteSpace(instructions.InsertSourceB64))
-                source_trees.Add((Encoding.UTF8.GetString(Convert.FromBase64String(instructions.InsertSourceB64)), ""));
+                sources.Add((Encoding.UTF8.GetString(Convert.FromBase64String(instructions.InsertSourceB64)), ""));
 
             // Cleared before any check, so a rejected compile never leaves an earlier build's
             // output behind.
@@ -71,7 +71,7 @@ namespace WelneRex.Compiler
             {
                 // Non-.cs paths and files that do not exist are skipped without error.
                 if (path.EndsWith(".cs") && System.IO.File.Exists(path))
-                    source_trees.Add((System.IO.File.ReadAllText(path), path));
+                    sources.Add((System.IO.File.ReadAllText(path), path));
             }
 
             var references = new List<MetadataReference>();
@@ -99,7 +99,7 @@ namespace WelneRex.Compiler
             var trees = new List<SyntaxTree>();
             // Sources with identical text are parsed once, keeping the first path. Inserted source
             // comes first, so it wins over a file with the same content.
-            foreach (var (source, file) in source_trees.GroupBy(s => s.Source).Select(g => g.First()))
+            foreach (var (source, file) in sources.GroupBy(s => s.Source).Select(g => g.First()))
             {
                 try
                 {
@@ -117,10 +117,10 @@ namespace WelneRex.Compiler
 
             // Without a name each compile gets a fresh GUID, so two unnamed builds never share an
             // assembly identity.
-            var assembly_name = !string.IsNullOrWhiteSpace(instructions.AssemblyName)
+            var assemblyName = !string.IsNullOrWhiteSpace(instructions.AssemblyName)
                 ? instructions.AssemblyName
                 : Guid.NewGuid().ToString();
-            var compilation = CSharpCompilation.Create(assembly_name, trees, references, Options);
+            var compilation = CSharpCompilation.Create(assemblyName, trees, references, Options);
 
             foreach (var tree in trees)
             {
@@ -150,8 +150,8 @@ namespace WelneRex.Compiler
             var diagnostics = new StringBuilder();
             // Warnings are ignored. Any error rejects before emit, so emit only runs on a
             // compilation with no reported errors.
-            var pre_errors = compilation.GetDiagnostics().Where(d => d.Severity == DiagnosticSeverity.Error);
-            foreach (var diag in pre_errors)
+            var errors = compilation.GetDiagnostics().Where(d => d.Severity == DiagnosticSeverity.Error);
+            foreach (var diag in errors)
                 AppendDiagnostic(diagnostics, diag);
             if (diagnostics.Length > 0)
                 return Rejection(diagnostics.ToString());

@@ -215,9 +215,9 @@ namespace WelneRex.Patcher
             // BepInEx installs: we ride BepInEx as a patcher (BepInEx\patchers\WelneRex) and leave
             //   BepInEx's files alone. 0.1.x runs over them instead (Doorstop -> BepInEx -> runtime); 0.2 moves to
             //   BepInEx and gives Doorstop winhttp.dll back (its original when Patch made the backup).
-            var riseBehindBepInEx = state.DoorstopIsOurs && state.BepInExPresent &&
+            var inFrontOfBepInEx = state.DoorstopIsOurs && state.BepInExPresent &&
                                     NormalizeRel(state.Config.Chain) == NormalizeRel(BepInExPreloader);
-            var withBepInEx = state.BepInExRuns || riseBehindBepInEx;   // BepInEx starts first
+            var withBepInEx = state.BepInExRuns || inFrontOfBepInEx;   // BepInEx starts first
             // An update keeps the existing record (backup path, chain, flags); a first install
             // starts from an empty one.
             var config = state.Installed ? state.Config : new InstallConfig();
@@ -334,7 +334,7 @@ namespace WelneRex.Patcher
             // --- which of them starts the game ---
             if (withBepInEx)
             {
-                if (riseBehindBepInEx) GiveDoorstopBackToBepInEx(root, config);
+                if (inFrontOfBepInEx) GiveDoorstopBackToBepInEx(root, config);
                 log("BepInEx keeps Doorstop and starts WelneRex from BepInEx\\patchers\\WelneRex. BepInEx's files weren't changed.");
             }
             else

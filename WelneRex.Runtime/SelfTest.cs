@@ -161,7 +161,7 @@ namespace WelneRex
                                 // Like call, but the last spawned object is passed as the first
                                 // argument.
                                 case "apply": output = Describe(InvokeStatic(step[1], step[2], step.Skip(3).ToArray(), lastSpawned)); break;
-                                case "spawn": lastSpawned = lastSpawn = SpawnAt(step[1], F(step[2]), F(step[3])); output = lastSpawned == null ? "not found" : lastSpawned.name; break;
+                                case "spawn": lastSpawned = lastSpawn = SpawnAt(step[1], Float(step[2]), Float(step[3])); output = lastSpawned == null ? "not found" : lastSpawned.name; break;
                                 case "set": SetStatic(step[1], step[2], step[3]); break;
                                 case "get": output = Describe(GetStatic(step[1], step[2])); break;
                                 case "add": output = lastSpawned == null ? "nothing spawned yet" : lastSpawned.AddComponent(FindType(step[1])).GetType().FullName; break;
@@ -172,8 +172,8 @@ namespace WelneRex
                                     // inactive ones included.
                                     output = string.Join(", ", (lastSpawned == null ? Array.Empty<PhysicalBehaviour>() : lastSpawned.GetComponentsInChildren<PhysicalBehaviour>(true)).SelectMany(p => p.ContextMenuOptions.Buttons).Select(b => b.Identity).Distinct());
                                     break;
-                                case "wait": wait = new object[] { new WaitForSecondsRealtime(F(step[1])) }; break;
-                                case "waitwhile": wait = WaitWhile(step[1], step[2], F(step[3])); break;
+                                case "wait": wait = new object[] { new WaitForSecondsRealtime(Float(step[1])) }; break;
+                                case "waitwhile": wait = WaitWhile(step[1], step[2], Float(step[3])); break;
                                 case "shot": wait = Shot(step[1], step[2], step[3], step[4]); break;
                                 case "mod": output = ModStatus(step[1]); break;
                                 case "trust": output = TrustMod(step[1]); break;
@@ -254,8 +254,8 @@ namespace WelneRex
         {
             var cam = Camera.main;
             if (cam == null) yield break;
-            var at = new Vector3(F(x), F(y), cam.transform.position.z);
-            var ortho = F(size);
+            var at = new Vector3(Float(x), Float(y), cam.transform.position.z);
+            var ortho = Float(size);
             var paused = cam.GetComponents<Behaviour>().Where(b => b.enabled && !(b is Camera)).ToList();
             foreach (var b in paused) b.enabled = false;
             // The position and size are set again on each of three frames so the view has settled
@@ -348,7 +348,7 @@ namespace WelneRex
             if (type.IsEnum) return Enum.Parse(type, value, true);
             if (type == typeof(string)) return value;
             if (type == typeof(int)) return int.Parse(value, CultureInfo.InvariantCulture);
-            if (type == typeof(float)) return F(value);
+            if (type == typeof(float)) return Float(value);
             if (type == typeof(double)) return double.Parse(value, CultureInfo.InvariantCulture);
             if (type == typeof(bool)) return bool.Parse(value);
             throw new InvalidOperationException("can't pass '" + value + "' as " + type.Name);
@@ -478,7 +478,7 @@ namespace WelneRex
             return ModLoader.LoadedMods.FirstOrDefault(m => m != null && m.Name == name);
         }
 
-        static float F(string s)
+        static float Float(string s)
         {
             // Invariant culture, so "1.5" parses the same on any system locale.
             return float.Parse(s.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture);
