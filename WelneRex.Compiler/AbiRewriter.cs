@@ -355,9 +355,9 @@ namespace WelneRex.Compiler {
 
         private static bool Resolves(MemberReference member) {
             try {
-                if (member is MethodReference) return ((MethodReference)member).Resolve() != null;
-                if (member is FieldReference)  return ((FieldReference)member).Resolve() != null;
-                if (member is TypeReference)   return ((TypeReference)member).Resolve() != null;
+                if (member is MethodReference method) return method.Resolve() != null;
+                if (member is FieldReference field)   return field.Resolve() != null;
+                if (member is TypeReference type)     return type.Resolve() != null;
                 // Any other member kind counts as resolving, so it is never reported missing.
                 return true;
             } catch {
@@ -369,20 +369,11 @@ namespace WelneRex.Compiler {
             while (t.DeclaringType != null) t = t.DeclaringType;
             IMetadataScope scope = t.Scope;
 
-            string name;
-            {
-                var ar = scope as AssemblyNameReference;
-                if (ar != null) name = ar.Name;
-                else {
-                    var m = scope as ModuleDefinition;
-                    // A type defined in this module reports its own assembly's name. A module with
-                    // no assembly gives null, which never equals the game's name.
-                    if (m != null) name = m.Assembly?.Name.Name;
-                    else           name = t.Scope?.Name;
-                }
-            }
-
-            return name;
+            if (scope is AssemblyNameReference ar) return ar.Name;
+            // A type defined in this module reports its own assembly's name. A module with no
+            // assembly gives null, which never equals the game's name.
+            if (scope is ModuleDefinition m) return m.Assembly?.Name.Name;
+            return scope?.Name;
         }
 
         private static string Join(string ns, string name) {

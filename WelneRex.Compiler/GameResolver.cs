@@ -21,17 +21,15 @@ namespace WelneRex.Compiler {
 
         internal AssemblyDefinition Game {
             get {
-                AssemblyDefinition loaded = game;
-                if (loaded == null) {
+                if (game == null) {
                     ReaderParameters parameters = new ReaderParameters();
                     parameters.AssemblyResolver = this;
                     parameters.InMemory = true;
                     // The path is fixed. Reading throws if Assembly-CSharp.dll is not in the
                     // managed folder.
                     game = AssemblyDefinition.ReadAssembly(Path.Combine(managed, "Assembly-CSharp.dll"), parameters);
-                    loaded = game;
                 }
-                return loaded;
+                return game;
             }
         }
 

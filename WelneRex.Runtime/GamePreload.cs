@@ -76,8 +76,7 @@ namespace WelneRex
                 // InMemory reads everything up front, so the module no longer depends on the
                 // stream.
                 ReaderParameters readerParams = new ReaderParameters { AssemblyResolver = resolver, InMemory = true };
-                MemoryStream memory = new MemoryStream(original);
-                using (ModuleDefinition module = ModuleDefinition.ReadModule(memory, readerParams))
+                using (ModuleDefinition module = ModuleDefinition.ReadModule(new MemoryStream(original), readerParams))
                 {
                     added = LegacyMembers.Add(module);
                     // Nothing was added, or LegacyMembers.CallsRuntime reports false: return null

@@ -213,7 +213,7 @@ namespace WelneRex
                 if (catalog == null) { problems.Add("the map scene did not open"); Finish(); yield break; }
 
                 results["registeredModifications"] = ModificationManager.Modifications.Count;
-                results["backgroundScripts"] = ModificationManager.BackgroundScripts.Select((System.Type t) => t.FullName).ToList();
+                results["backgroundScripts"] = ModificationManager.BackgroundScripts.Select(t => t.FullName).ToList();
 
                 var fromLegacy = catalog.spawnableByMod.Where(p => p.Value is LegacyModInfo).ToList();
                 results["catalogItemsFromLegacyMods"] = fromLegacy.Count;
@@ -328,9 +328,9 @@ namespace WelneRex
             var type = FindType(typeName);
             var property = type.GetProperty(member.Trim(), BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
             return property != null
-                ? property.GetValue(null, null) ?? (object)"null"
-                : (object)((type.GetField(member.Trim(), BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)
-                    ?? throw new InvalidOperationException("no member " + type.Name + "." + member)).GetValue(null) ?? (object)"null");
+                ? property.GetValue(null, null) ?? "null"
+                : (type.GetField(member.Trim(), BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)
+                    ?? throw new InvalidOperationException("no member " + type.Name + "." + member)).GetValue(null) ?? "null";
         }
 
         static object Convert(string value, Type type)
